@@ -173,7 +173,7 @@ namespace TorteDex.Maths.LinearAlgebra
                 {
                     double factor = work[i, column];
 
-                    if (i == column || factor == 0)
+                    if (i == column)
                     {
                         continue;
                     }
