@@ -196,10 +196,10 @@ namespace TorteDex.Algorithms
             {
                 if (_stillCreatingMinMax)
                 {
-                    return (_preBinStorage.Count * DefaultNumberOfMeasurements) / (_windowSize * 9);
+                    return (_preBinStorage.Count * 100) / (_windowSize * 9);
                 }
 
-                return ((_numOfReadingsKept + _windowSize) * DefaultNumberOfMeasurements) / (_windowSize * 9);
+                return ((_numOfReadingsKept + _windowSize) * 100) / (_windowSize * 9);
             }
         }
 
