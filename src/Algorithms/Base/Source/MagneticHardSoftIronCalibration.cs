@@ -262,7 +262,7 @@ namespace TorteDex.Algorithms
             for (i = 0; i < 3; ++i)
             {
 
-                _midPoints[i] = (_maxValues[i] + _minValues[i]) / (double)2;
+                _midPoints[i] = (_maxValues[i] + _minValues[i]) / 2;
             }
 
             //The first time through, reset the min/max to the first measurement to keep the earlier data from messing it up
@@ -358,7 +358,7 @@ namespace TorteDex.Algorithms
             for (i = 0; i < 3; ++i)
             {
 
-                _midPoints[i] = (_maxValues[i] + _minValues[i]) / (double)2;
+                _midPoints[i] = (_maxValues[i] + _minValues[i]) / 2;
             }
         }
 
@@ -386,9 +386,9 @@ namespace TorteDex.Algorithms
                 { _X0[7, 0], _X0[8, 0], _X0[5, 0] }
             });
 
-            Matrix cTimesTwoMat = (C * 2);
-            Matrix cSquaredMat = (C * C);
-            Matrix sumOfCMats = (cTimesTwoMat) + cSquaredMat;
+            Matrix cTimesTwoMat = C * 2;
+            Matrix cSquaredMat = C * C;
+            Matrix sumOfCMats = cTimesTwoMat + cSquaredMat;
 
 
             Matrix Z = new Matrix(new double[,]
@@ -465,7 +465,7 @@ namespace TorteDex.Algorithms
             JMat = new Matrix(oldJ);
 
             // Calculate delta_y.
-            Matrix yAppostv = ((Matrix)Matrix3x3.Identity + C) * _X;
+            Matrix yAppostv = (Matrix3x3.Identity + C) * _X;
             Matrix zNegative = -Z;
             yAppostv += zNegative;
 
@@ -496,9 +496,9 @@ namespace TorteDex.Algorithms
             stepSixMatrix = stepSixMatrix.Multiply(_P0);
 
 
-            Matrix CMat2 = (C * C) + cTimesTwoMat;
+            Matrix CMat2 = C * C + cTimesTwoMat;
 
-            Matrix mat1 = ((Matrix)Matrix3x3.Identity + C) * Z;
+            Matrix mat1 = (Matrix3x3.Identity + C) * Z;
             Matrix hresultMatrix = Z.Transpose() * Z;
             Matrix zResultMatrix = -XTrans;
 
