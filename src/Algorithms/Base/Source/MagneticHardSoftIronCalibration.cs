@@ -136,21 +136,21 @@ namespace TorteDex.Algorithms
                 }
             }
 
-            var sf = _X0[3, 0];
-            var skewnessX = _X0[6, 0];
-            var skewnessZ = _X0[7, 0];
-            var skewnessY = _X0[4, 0];
-            var skewnessW = _X0[8, 0];
-            var sz = _X0[5, 0];
+            var scaleX = _X0[3, 0];
+            var skewXY = _X0[6, 0];
+            var skewXZ = _X0[7, 0];
+            var scaleY = _X0[4, 0];
+            var skewYZ = _X0[8, 0];
+            var scaleZ = _X0[5, 0];
 
             Matrix C = new Matrix(new double[,]
             {
-                { sf, skewnessX, skewnessZ },
-                { skewnessX, skewnessY, skewnessW },
-                { skewnessZ, skewnessW, sz }
+                { scaleX, skewXY, skewXZ },
+                { skewXY, scaleY, skewYZ },
+                { skewXZ, skewYZ, scaleZ }
             });
 
-            Matrix bigSquiggle = Matrix.CreateIdentity(3) + C;
+            Matrix identityPlusC = Matrix.CreateIdentity(3) + C;
 
             Matrix Z = new Matrix(new double[,]
             {
@@ -159,15 +159,15 @@ namespace TorteDex.Algorithms
                 { _X0[2, 0] }
             });
 
-            Matrix fInvValues = bigSquiggle.ComputeInverse();
-            Vector divOfTwoMatCols = fInvValues.Multiply(Z).GetColumnVector(0);
-            Matrix finalCArray = -bigSquiggle;
+            Matrix identityPlusCInverse = identityPlusC.ComputeInverse();
+            Vector hardIronOffset = identityPlusCInverse.Multiply(Z).GetColumnVector(0);
+            Matrix finalCArray = -identityPlusC;
             Vector answers = new Vector(new double[]
             {
                 finalCArray[0, 0], finalCArray[0, 1], finalCArray[0, 2],
                 finalCArray[1, 0], finalCArray[1, 1], finalCArray[1, 2],
                 finalCArray[2, 0], finalCArray[2, 1], finalCArray[2, 2],
-                -divOfTwoMatCols[0], -divOfTwoMatCols[1], -divOfTwoMatCols[2]
+                -hardIronOffset[0], -hardIronOffset[1], -hardIronOffset[2]
 
             });
 
