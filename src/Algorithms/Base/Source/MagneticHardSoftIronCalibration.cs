@@ -469,20 +469,20 @@ namespace TorteDex.Algorithms
             Matrix zNegative = -Z;
             yAppostv += zNegative;
 
-            Matrix zTranspose = yAppostv.Transpose();
+            Matrix yAppostvTranspose = yAppostv.Transpose();
             Matrix3x3 rSigmaI = Matrix3x3.Identity * Math.Pow(_sigma_m, 2);
-            Matrix3x3 rSigmaSqrt = rSigmaI * rSigmaI;
-            Matrix sigma_Y = zTranspose * rSigmaI * yAppostv; //sigma_Y is the covariance of the vector y
+            Matrix3x3 rSigmaSquared = rSigmaI * rSigmaI;
+            Matrix sigma_Y = yAppostvTranspose * rSigmaI * yAppostv; //sigma_Y is the covariance of the vector y
 
-            double covariance_X_Y = 4 * sigma_Y[0, 0] + 2 * (rSigmaSqrt.ComputeTrace());
+            double covariance_X_Y = 4 * sigma_Y[0, 0] + 2 * (rSigmaSquared.ComputeTrace());
 
             // P0 is a 9x9 matrix containing parameters for the Kalman Filter.
-            Matrix _P0tranpose = JMat.Transpose();
-            Matrix tempX = _P0.Multiply(_P0tranpose);
-            Matrix tempXTimesJetta = JMat.Multiply(tempX);
-            double[,] Q = tempXTimesJetta.ToArray();
+            Matrix JTranspose = JMat.Transpose();
+            Matrix tempX = _P0.Multiply(JTranspose);
+            Matrix JPJTranspose = JMat.Multiply(tempX);
+            double[,] Q = JPJTranspose.ToArray();
 
-            Q[0, 0] = tempXTimesJetta[0, 0] + covariance_X_Y;
+            Q[0, 0] = JPJTranspose[0, 0] + covariance_X_Y;
             Matrix Q_inverse = new Matrix(Q);
             Q_inverse = Q_inverse.ComputeInverse();
 
@@ -492,8 +492,8 @@ namespace TorteDex.Algorithms
             Matrix JPJ = PH * JMat;
             JPJ = JPJ.Negate();
 
-            Matrix stepSixMatrix = I9x9 + JPJ;
-            stepSixMatrix = stepSixMatrix.Multiply(_P0);
+            Matrix updatedP0 = I9x9 + JPJ;
+            updatedP0 = updatedP0.Multiply(_P0);
 
 
             Matrix CMat2 = C * C + cTimesTwoMat;
@@ -505,12 +505,12 @@ namespace TorteDex.Algorithms
             zResultMatrix = zResultMatrix.Multiply(CMat2).Multiply(_X);
 
 
-            Matrix bHeggMatrix = XTimesTwo.Multiply(mat1);
+            Matrix crossTermMatrix = XTimesTwo.Multiply(mat1);
             hresultMatrix = -hresultMatrix;
 
             // Initial steps: get estimate for _y = B(m) based on measurement.
 
-            zResultMatrix += bHeggMatrix;
+            zResultMatrix += crossTermMatrix;
             Matrix y_apostv = zResultMatrix + hresultMatrix;
 
             // in order to achieve conformability with D0^2
@@ -525,12 +525,12 @@ namespace TorteDex.Algorithms
             double d0_Squared = XTimesXTrans[0, 0];
 
             // _X0 update (_X0 is the state vector)
-            double stepEight = d0_Squared - y_apostv[0, 0];
+            double innovation = d0_Squared - y_apostv[0, 0];
 
-            Matrix dXMat = PH * stepEight;
+            Matrix dXMat = PH * innovation;
             _X0 += dXMat;
 
-            _P0 = new Matrix(stepSixMatrix);
+            _P0 = new Matrix(updatedP0);
 
         }
     }
