@@ -127,7 +127,7 @@ namespace TorteDex.Algorithms
         /// </summary>
         private void ComputeFinalSolution()
         {
-            // Cycle through bins and call Kalman_Filter_Step().
+            // Cycle through bins and call KalmanFilterStep().
             for (int i = 0; i < _bins[0].Count; ++i)
             {
                 for (int j = 0; j < 8; ++j)
@@ -278,7 +278,7 @@ namespace TorteDex.Algorithms
             }
 
             // Cycle through list of measurements and put them in their appropriate bins. Once the entire
-            // Measurements-List is empty, let them bubble up into the Filtering_Kalman-functions.
+            // list is empty, they wait in the bins for the Kalman filter.
             while (_preBinStorage.Count > 0)
             {
                 var data = _preBinStorage.Dequeue();
